@@ -1678,7 +1678,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                 foreach (DataRow drSql in dtSql.Rows)
                 {
                     arrSql.Clear();
-                    arrSql.Add(drSql["sql"].ToString());
+                    arrSql.Add(string.Format(" use [{0}] ", drSql["DBName"].ToString().Replace("]", "]]")) + drSql["sql"].ToString());
                     
                     if (!db.ExecuteSqlTran_1(arrSql))
                     {
@@ -1707,7 +1707,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
             {
                 try
                 {
-                    db.ExecuteScalar(dr["sql"].ToString());
+                    db.ExecuteScalar(string.Format(" use [{0}] ", dr["DBName"].ToString().Replace("]", "]]")) + dr["sql"].ToString());
                 }
                 catch (Exception e)
                 {
@@ -1894,7 +1894,8 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                 if (!lstDB.Contains(DBName))
                 {
                     StringBuilder sbSql = new StringBuilder();
-                    sbSql.AppendLine(string.Format(""));
+                    sbSql.AppendLine(string.Format(" create database [{0}] ", DBName.Replace("]", "]]")));
+                    db.ExecuteNonQuery(sbSql.ToString());
                     
                     DataTable dtAddDB = ReadBackUpXmlToDataTable(DBName, Mtd.XmlPathSQLStructure);
                 }
