@@ -14,6 +14,7 @@ namespace SqlServerStandIn;
 
 class Session : IDisposable
 {
+    static readonly bool Trace = Environment.GetEnvironmentVariable("STANDIN_TRACE") == "1";
     static readonly byte[] TransactionId = { 1, 0, 0, 0, 0, 0, 0, 0 };
     readonly NpgsqlConnection pg;
     readonly string login;
@@ -265,6 +266,8 @@ class Session : IDisposable
     /// <summary>Runs a translated statement; a result set goes to the client as SQL Server types.</summary>
     void Execute(string pgSql, Dictionary<string, string> names)
     {
+        if (Trace)
+            Console.WriteLine(pgSql);
         using var cmd = new NpgsqlCommand(pgSql, pg);
         using var r = cmd.ExecuteReader(browse ? CommandBehavior.KeyInfo : CommandBehavior.Default);
         long count = r.RecordsAffected;
@@ -291,7 +294,7 @@ class Session : IDisposable
             w.Result(columns, types, rows, keys);
             count = rows.Count;
         }
-        w.Done(doneToken, count >= 0 ? 0x11 : 0x01, Math.Max(count, 0));
+        w.Done(doneToken, count >= 0 ? 0x11 : 0x01, Math.Max(count, 0), r.FieldCount > 0 ? 0xC1 : 0);
     }
 
     static ResultKeys Keys(NpgsqlDataReader r, string[] columns)
@@ -302,10 +305,11 @@ class Session : IDisposable
         {
             var c = schema[i];
             bool isKey = c.IsKey == true, isBase = c.BaseColumnName != null;
-            keys.Flags[i] = (c.AllowDBNull != false ? 0x01 : 0) | (c.IsAutoIncrement == true ? 0x10 : isBase ? 0x04 : 0) | (isKey ? 0x4000 : 0);
-            if (c.BaseTableName != null && !keys.Tables.Contains(c.BaseTableName))
-                keys.Tables.Add(c.BaseTableName);
-            keys.TableNumbers[i] = (byte)(keys.Tables.IndexOf(c.BaseTableName) + 1);
+            keys.Flags[i] = (c.AllowDBNull != false ? 0x01 : 0) | (c.IsAutoIncrement == true ? 0x10 : isBase ? 0x08 : 0) | (isKey ? 0x4000 : 0);
+            string table = c.BaseSchemaName + "." + c.BaseTableName;
+            if (c.BaseTableName != null && !keys.Tables.Contains(table))
+                keys.Tables.Add(table);
+            keys.TableNumbers[i] = (byte)(keys.Tables.IndexOf(table) + 1);
             keys.Status[i] = (byte)((isKey ? 0x08 : 0) | (isBase ? 0 : 0x04) | (isBase && c.BaseColumnName != columns[i] ? 0x20 : 0));
             keys.BaseNames[i] = c.BaseColumnName;
         }

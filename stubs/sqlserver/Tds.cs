@@ -242,11 +242,11 @@ class TokenWriter
         Bytes(oldValue);
     }
 
-    public void Done(int token, int status, long count)
+    public void Done(int token, int status, long count, int command = 0)
     {
         Byte(token);
         UShort(status);
-        UShort(0xC1);
+        UShort(command);
         Long(count);
     }
 
@@ -372,7 +372,7 @@ class TokenWriter
 class ResultKeys
 {
     public int[] Flags;
-    public List<string> Tables = new List<string>();
+    public List<string> Tables = new List<string>();   // "database.table": TABNAME names it database.dbo.table
     public byte[] TableNumbers, Status;
     public string[] BaseNames;
 
@@ -381,9 +381,10 @@ class ResultKeys
         var tab = new TokenWriter();
         foreach (string t in Tables)
         {
-            tab.Byte(2);
+            tab.Byte(3);
+            tab.UsVarChar(t.Split('.')[0]);
             tab.UsVarChar("dbo");
-            tab.UsVarChar(t);
+            tab.UsVarChar(t.Split('.')[1]);
         }
         byte[] tabBytes = tab.ToArray();
         w.Byte(0xA4);
