@@ -959,7 +959,7 @@ is_identity,
                 {
                     if (sqlTypeTxt.IndexOf(drColumn["type"].ToString().Trim().ToLower()) >= 0)
                     {
-                        strValue.AppendFormat(@" default '{0}' ", drColumn["default"].ToString());
+                        strValue.AppendFormat(@" default {0} ", drColumn["default"].ToString());
                     }
                     else
                     {
@@ -1255,7 +1255,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                 {
                     if (sqlTypeTxt.IndexOf(type) >= 0)
                     {
-                        sbSql.AppendFormat(@" default '{0}' ", dr["default1"].ToString());
+                        sbSql.AppendFormat(@" default {0} ", dr["default1"].ToString());
                     }
                     else
                     {
