@@ -17,7 +17,7 @@ namespace ModuleReuse.Tests
             "2|name|nvarchar|100|0|0|0|0|0||goods name",
             "3|price|decimal|10|2|1|0|0|0|((0))|",
             "4|code|varchar|20|0|1|0|1|0||",
-            "5|remark|nvarchar|400|0|1|0|0|0||",
+            "5|remark|nvarchar|400|0|1|0|0|0|('none')|",
         };
 
         static string TempXml(string name)

@@ -50,14 +50,14 @@ namespace ModuleReuse.Tests
             Assert.Equal(1, db.ExecuteNonQuery(use + "insert into [orders] ([goods_id], [qty]) values (7, 2)"));
             Assert.Equal(7, db.ExecuteScalar(use + "select [goods_id] from [orders]"));
             Assert.Equal(new[] { "7|2" }, TestDb.Rows(db.ExecuteDataTable(use + "select [goods_id], [qty] from [orders]")));
-            Assert.Equal(new[] { "1|7|2" }, TestDb.Rows(db.Query(use + "select * from [orders]").Tables["ds"]));
+            Assert.Equal(new[] { "1|7|2|new" }, TestDb.Rows(db.Query(use + "select * from [orders]").Tables["ds"]));
             using (SqlDataReader reader = db.ExecuteReader(use + "select [qty] from [orders]"))
             {
                 Assert.True(reader.Read());
                 Assert.Equal(2, reader.GetInt32(0));
             }
             Assert.Equal(7, db.NewExecuteScalar("select [goods_id] from [orders]", name, "sa", "sa"));
-            Assert.Equal(new[] { "1|7|2" }, TestDb.Rows(db.NewExecuteDataTable("select * from [orders]", name, "sa", "sa")));
+            Assert.Equal(new[] { "1|7|2|new" }, TestDb.Rows(db.NewExecuteDataTable("select * from [orders]", name, "sa", "sa")));
 
             db.ExecuteNonQuery("create table [" + name + "] ([id] int)");
             try

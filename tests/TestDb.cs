@@ -13,9 +13,9 @@ namespace ModuleReuse.Tests
     static class TestDb
     {
         public const string Goods = "create table [goods] ([id] int not null primary key identity(1,1), [name] nvarchar(50) not null,"
-            + " [price] decimal(10,2) null default ((0)), [code] varchar(20) null unique, [remark] nvarchar(200) null)"
+            + " [price] decimal(10,2) null default ((0)), [code] varchar(20) null unique, [remark] nvarchar(200) null default ('none'))"
             + " exec sp_addextendedproperty N'MS_Description', N'goods name', N'user', N'dbo', N'table', N'goods', N'column', N'name'";
-        public const string Orders = "create table [orders] ([id] int not null primary key identity(1,1), [goods_id] int not null, [qty] int not null default ((1)))";
+        public const string Orders = "create table [orders] ([id] int not null primary key identity(1,1), [goods_id] int not null, [qty] int not null default ((1)), [status] varchar(10) null default ('new'))";
         public const string View = "exec('create view [v_goods] as select [id], [name] from [goods]')";
         public const string Procedure = "exec('create procedure [p_count] as select count(*) from [orders]')";
 
