@@ -1,4 +1,4 @@
--- A database to try the example on: two tables, a view and a procedure.
+-- Databases to try the example on: demo (two tables, a view and a procedure) and stock.
 -- Each batch (separated by GO) runs on a connection of its own, so each one names its database.
 create database [demo]
 GO
@@ -22,3 +22,9 @@ GO
 use [demo]
 exec('create view [v_goods] as select [id], [name], [price] from [goods]')
 exec('create procedure [p_order_count] as select count(*) from [orders]')
+GO
+create database [stock]
+GO
+use [stock]
+create table [store] ([id] int not null primary key identity(1,1), [goods_code] varchar(20) not null, [amount] int not null default ((0)))
+exec('create view [v_store] as select [goods_code], [amount] from [store]')
