@@ -80,7 +80,7 @@ class Session : IDisposable
             }
             w.Done(0xFD, 0, 0);
         }
-        catch (NpgsqlException e)
+        catch (Exception e)
         {
             tx = null;
             w.Error(50000, 16, Message(e));
@@ -131,7 +131,7 @@ class Session : IDisposable
             }
             w.Done(rpc ? 0xFE : 0xFD, 0, 0);
         }
-        catch (Exception e) when (e is TsqlException || e is NpgsqlException || e is InvalidCastException || e is IOException)
+        catch (Exception e)
         {
             w.Error(50000, 16, Message(e));
             w.Done(rpc ? 0xFE : 0xFD, 0x02, 0);

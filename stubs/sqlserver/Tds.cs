@@ -71,8 +71,10 @@ class TdsConnection
                 }
             }
         }
-        catch (Exception e) when (e is IOException || e is SocketException)
+        catch (Exception e)
         {
+            if (!(e is IOException || e is SocketException))
+                Console.WriteLine(e);
         }
         finally
         {
