@@ -26,6 +26,19 @@ namespace ModuleReuse.Tests
         }
 
         [Fact]
+        public void ReadBackUpXmlToDataTableDB_lists_every_DB_element()
+        {
+            string xmlPath = TempXml("SQLStructure_read");
+            File.WriteAllText(xmlPath, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Root>"
+                + "<DB Name=\"Shop\" NeedCompare=\"Y\" Description=\"\"><Object Type=\"U\" Name=\"Goods\" Description=\"\" /></DB>"
+                + "<DB Name=\"Stock\" NeedCompare=\"N\" Description=\"\" /></Root>");
+
+            var dt = new B_BackUp().ReadBackUpXmlToDataTableDB(xmlPath);
+
+            Assert.Equal(new[] { "Shop", "Stock" }, TestDb.Rows(dt));
+        }
+
+        [Fact]
         public void Columns_are_described_as_SQL_Server_gives_them()
         {
             string name = TestDb.Create("columns", TestDb.Goods);
@@ -88,19 +101,6 @@ namespace ModuleReuse.Tests
             Assert.Empty(dal.ReadBackUpXmlToDataTable("other", xmlPath).Rows);
             Assert.Equal(new[] { string.Format(@"{0}|v_goods|V|SQLCompareXML\{0}\view\v_goods.sql", shop), string.Format(@"{0}|p_count|P|SQLCompareXML\{0}\procedure\p_count.sql", shop) },
                 TestDb.Rows(dal.ReadBackUpXmlToDataTableViewProcedure(xmlPath)));
-        }
-
-        [Fact]
-        public void ReadBackUpXmlToDataTableDB_lists_every_DB_element()
-        {
-            string xmlPath = TempXml("SQLStructure_read");
-            File.WriteAllText(xmlPath, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Root>"
-                + "<DB Name=\"Shop\" NeedCompare=\"Y\" Description=\"\"><Object Type=\"U\" Name=\"Goods\" Description=\"\" /></DB>"
-                + "<DB Name=\"Stock\" NeedCompare=\"N\" Description=\"\" /></Root>");
-
-            var dt = new B_BackUp().ReadBackUpXmlToDataTableDB(xmlPath);
-
-            Assert.Equal(new[] { "Shop", "Stock" }, TestDb.Rows(dt));
         }
     }
 }

@@ -48,12 +48,12 @@ select object_id, column_id, col.name, ty.system_type_id, ty.user_type_id,
                  case when n1 = 'max' then -1 else coalesce(n1::int, 1) * case when ty.name like 'n%' then 2 else 1 end end
             else ty.max_length end::smallint max_length,
        (case when ty.name in ('decimal', 'numeric') then p else ty.precision end)::smallint "precision",
-       (case when ty.name in ('decimal', 'numeric') then coalesce(n2::int, 0) else ty.scale end)::smallint scale,
+       (case when ty.name in ('decimal', 'numeric') then coalesce(nullif(n2, '')::int, 0) else ty.scale end)::smallint scale,
        is_nullable, default_object_id, is_identity
 from (select a.attrelid::int object_id, a.attnum::int column_id, a.attname::text name,
              lower(split_part(s.spec, '(', 1)) tname, lower(split_part(substring(s.spec from '\((.*)\)'), ',', 1)) n1,
              split_part(substring(s.spec from '\((.*)\)'), ',', 2) n2,
-             coalesce(nullif(split_part(substring(s.spec from '\((.*)\)'), ',', 1), '')::int, 18) p,
+             coalesce(substring(s.spec from '\((\d+)')::int, 18) p,
              not a.attnotnull is_nullable, coalesce(d.oid::int, 0) default_object_id, a.attidentity <> '' is_identity
       from pg_attribute a join pg_class c on c.oid = a.attrelid
       left join pg_attrdef d on d.adrelid = a.attrelid and d.adnum = a.attnum
