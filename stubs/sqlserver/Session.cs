@@ -503,7 +503,6 @@ class Session : IDisposable
         bool notNull = ac.AlterTableAlterColumnOption == AlterTableAlterColumnOption.NotNull;
         Command(string.Format("alter table {0} alter column {1} type {2} using {1}::{2}, alter column {1} {3} not null", Translator.Quote(table), column, type, notNull ? "set" : "drop"));
         ColInfo(table, ac.ColumnIdentifier.Value, "spec", Translator.Spec(ac.DataType));
-        w.Done(doneToken, 0x01, 0);
     }
 
     void DropElements(AlterTableDropTableElementStatement ad)
@@ -522,7 +521,6 @@ class Session : IDisposable
                 actions.Add("drop constraint " + Translator.Quote(name));
         }
         Command("alter table " + Translator.Quote(ad.SchemaObjectName.BaseIdentifier.Value) + " " + string.Join(", ", actions));
-        w.Done(doneToken, 0x01, 0);
     }
 }
 
