@@ -511,14 +511,14 @@ class Session : IDisposable
         foreach (AlterTableDropTableElement e in ad.AlterTableDropTableElements)
         {
             string name = e.Name.Value;
-            object column = e.TableElementType == TableElementType.Column ? null
-                : Scalar("select a.attname::text from sys.default_constraints d join pg_attribute a on a.attrelid = d.parent_object_id and a.attnum = d.parent_column_id where d.name = " + Translator.Literal(name.ToLowerInvariant()));
             if (e.TableElementType == TableElementType.Column)
+            {
                 actions.Add("drop column " + Translator.Quote(name));
-            else if (column != null)
-                actions.Add("alter column " + Translator.Quote((string)column) + " drop default");
-            else
-                actions.Add("drop constraint " + Translator.Quote(name));
+                continue;
+            }
+            // a default is no constraint in PostgreSQL: drop the column's default instead
+            object column = Scalar("select a.attname::text from sys.default_constraints d join pg_attribute a on a.attrelid = d.parent_object_id and a.attnum = d.parent_column_id where d.name = " + Translator.Literal(name.ToLowerInvariant()));
+            actions.Add(column != null ? "alter column " + Translator.Quote((string)column) + " drop default" : "drop constraint " + Translator.Quote(name));
         }
         Command("alter table " + Translator.Quote(ad.SchemaObjectName.BaseIdentifier.Value) + " " + string.Join(", ", actions));
     }
