@@ -78,6 +78,21 @@ namespace ModuleReuse.Tests
         }
 
         [Fact]
+        public void InsertDataTableIntoDBTable_runs_again_after_an_insert_that_failed()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("name");
+            dt.Rows.Add("a");
+            var failing = new SqlCommand("insert into ##t1 ([no_such_column]) values (@name)");
+            failing.Parameters.Add("@name", SqlDbType.VarChar, 100, "name");
+            var insert = new SqlCommand("insert into ##t1 ([name]) values (@name)");
+            insert.Parameters.Add("@name", SqlDbType.VarChar, 100, "name");
+
+            Assert.Throws<SqlException>(() => db.InsertDataTableIntoDBTable(dt, failing));
+            db.InsertDataTableIntoDBTable(dt, insert);
+        }
+
+        [Fact]
         public void ExecuteSqlTran_commits_all_statements_or_none()
         {
             string name = TestDb.Create("tran", TestDb.Orders);

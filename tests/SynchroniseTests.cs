@@ -102,6 +102,16 @@ namespace ModuleReuse.Tests
         }
 
         [Fact]
+        public void GetDifference_still_works_after_one_that_failed()
+        {
+            string name = BackedUp("alter table [goods] drop column [remark]", TestDb.Goods);
+
+            Assert.ThrowsAny<Exception>(() => bll.GetDifference("missing_" + name));
+
+            Assert.Equal(new[] { "3: 缺少字段 : [goods] : remark" }, Differences(name));
+        }
+
+        [Fact]
         public void DeletePrimaryKey_drops_the_table_s_primary_key()
         {
             string name = TestDb.Create("pk", TestDb.Goods);

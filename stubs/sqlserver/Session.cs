@@ -473,6 +473,8 @@ class Session : IDisposable
     {
         var t = new Translator(ct, vars);
         string table = ct.SchemaObjectName.BaseIdentifier.Value;
+        if (table.StartsWith("##") && Scalar("select 1 from pg_class where relpersistence = 't' and relname = " + Translator.Literal(table.ToLowerInvariant())) != null)
+            throw new TsqlException(string.Format("There is already an object named '{0}' in the database.", table));
         if (table.StartsWith("#"))
             t.Append(ct.FirstTokenIndex, " temp");
         Execute(t.Sql, t.Names);

@@ -441,9 +441,9 @@ namespace ModuleReuse.dbHelper
 
         public void InsertDataTableIntoDBTable(DataTable dt, SqlCommand sqlCmdInsert)
         {
+            SqlConnection conn = new SqlConnection(this.connectionString);
             try
             {
-                SqlConnection conn = new SqlConnection(this.connectionString);
                 conn.Open();
                 string sql = @"create table ##t1 (table_name varchar(100),
                 column_id int,
@@ -473,14 +473,18 @@ namespace ModuleReuse.dbHelper
             {
                 throw ;
             }
+            finally
+            {
+                conn.Close();
+            }
         }
 
 
         public DataTable GetDifference(DataTable dt, SqlCommand sqlCmdInsert,string DBName)
         {
+            SqlConnection conn = new SqlConnection(this.connectionString);
             try
             {
-                SqlConnection conn = new SqlConnection(this.connectionString);
                 conn.Open();
                 string sql = @"create table ##t1 (table_name varchar(100),
                 column_id int,
@@ -605,6 +609,10 @@ order by isnull(table_name1,table_name1),isnull(column_id1,column_id1)
             catch
             {
                 throw;
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 
