@@ -80,12 +80,23 @@ namespace ModuleReuse.Tests
             Assert.Equal(new[] { "U:goods", "U:orders", "V:v_goods", "P:p_count" }, dbs[0].Elements("Object").Select(o => o.Attribute("Type").Value + ":" + o.Attribute("Name").Value));
             string view = (string)dbs[0].Elements("Object").Single(o => (string)o.Attribute("Type") == "V").Attribute("Description");
             Assert.Equal(string.Format(@"SQLCompareXML\{0}\view\v_goods.sql", shop), view);
-            Assert.Equal("create view [v_goods] as select [id], [name] from [goods]\r\n", File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + view));
+            Assert.Equal("create view [v_goods] as select [id], [name] from [goods]", File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + view));
 
             new D_BackUp().BackUpDBToXml(new ArrayList { shop, TestDb.Create("empty") }, xmlPath);
 
             Assert.Equal(new[] { shop }, XDocument.Load(xmlPath).Root.Elements("DB").Select(d => (string)d.Attribute("Name")));
             Assert.Empty(XDocument.Load(xmlPath).Root.Descendants("Object").Where(o => (string)o.Attribute("Type") != "U"));
+        }
+
+        [Fact]
+        public void A_long_view_with_a_quote_in_its_name_is_saved_whole()
+        {
+            string body = "create view [it''s long] as select " + string.Join(", ", Enumerable.Range(0, 600).Select(i => "[id] [c" + i + "]")) + " from [goods]";
+            string shop = TestDb.Create("long", TestDb.Goods, "exec('" + body + "')");
+
+            new B_BackUp().BackUpDBToXml(new ArrayList { shop }, TempXml(shop));
+
+            Assert.Equal(body.Replace("''", "'"), File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + string.Format(@"SQLCompareXML\{0}\view\it's long.sql", shop)));
         }
 
         [Fact]

@@ -6,7 +6,6 @@ using System.Data;
 using System.Globalization;
 using System.Numerics;
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Npgsql;
 
@@ -384,34 +383,9 @@ class Session : IDisposable
             case "sp_updateextendedproperty":
                 Describe(args[5], args[7], args[1], name == "sp_addextendedproperty");
                 break;
-            case "xp_cmdshell":
-                Bcp(args[0]);
-                break;
             default:
                 throw new TsqlException(string.Format("Could not find stored procedure '{0}'.", name));
         }
-    }
-
-    /// <summary>xp_cmdshell 'bcp "query" queryout "file" -c ...': the query's rows, tab between fields, one a line.</summary>
-    void Bcp(string command)
-    {
-        Match m = Regex.Match(command, "^\\s*bcp\\s+\"(?<q>[^\"]*)\"\\s+queryout\\s+\"(?<f>[^\"]*)\"");
-        if (!m.Success)
-            throw new TsqlException("xp_cmdshell: only bcp \"query\" queryout \"file\" is served here");
-        var t = new Translator(Parse(m.Groups["q"].Value).Batches[0].Statements[0], vars);
-        var text = new StringBuilder();
-        int count = 0;
-        using (var cmd = new NpgsqlCommand(t.Sql, pg))
-        using (var r = cmd.ExecuteReader())
-        {
-            while (r.Read())
-            {
-                count++;
-                text.Append(string.Join("\t", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture)))).Append("\r\n");
-            }
-        }
-        File.WriteAllText(m.Groups["f"].Value, text.ToString());
-        Execute(string.Format("select unnest(array[null, 'Starting copy...', null, '{0} rows copied.', null]) as output", count), new Dictionary<string, string>());
     }
 
     /// <summary>MS_Description of a column: sp_addextendedproperty adds it, sp_updateextendedproperty changes it.</summary>

@@ -83,7 +83,10 @@ select 1 class, i.relid::int major_id, i.attnum minor_id, 'MS_Description'::text
 from sys.colinfo i join sys.columns c on c.object_id = i.relid::int and c.column_id = i.attnum
 where i.description is not null;
 
-create or replace view sys.syscomments as select id, 1 colid, definition text from sys.modules where nsp = current_schema();
+-- as SQL Server keeps it: rows of at most 4000 characters, numbered by colid
+create or replace view sys.syscomments as
+select id, colid, substr(definition, colid * 4000 - 3999, 4000) text
+from sys.modules, generate_series(1, greatest(1, (length(definition) + 3999) / 4000)) colid where nsp = current_schema();
 
 create or replace view sys.sysobjects as
 select id, name, xtype type, xtype, 0 parent_obj from sys.modules where nsp = current_schema()

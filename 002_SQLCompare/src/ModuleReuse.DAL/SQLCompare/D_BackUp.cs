@@ -2,6 +2,7 @@ using ModuleReuse.dbHelper;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -20,8 +21,8 @@ namespace ModuleReuse.DAL.SQLCompare
         List<string> sqlType = new List<string>();
         List<string> sqlTypeTxt = new List<string>();
 
-        string UserID = "sa";
-        string Password = "<password>";
+        string UserID = ConfigurationManager.AppSettings["UserID"];
+        string Password = ConfigurationManager.AppSettings["Password"];
 
         public D_BackUp()
         {
@@ -560,14 +561,14 @@ order by t3.name, t1.column_id
                                 sbSql.AppendLine(" BEGIN TRY DROP TABLE test_temp END TRY BEGIN CATCH END CATCH; ");
                                 sbSql.AppendLine(" create table test_temp ( sql_text text) ");
                                 sbSql.AppendLine(string.Format(" insert into test_temp (sql_text) select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='V' and name='{0}') ", EscapeSqlLiteral(drView["name"].ToString())));
-                                sbSql.AppendLine(string.Format(@" EXEC master..xp_cmdshell 'bcp ""select sql_text from {0}.dbo.test_temp"" queryout ""{1}"" -c -S""."" -U""{2}"" -P""{3}""' ", strDBName, strDescription, UserID, Password));
+                                sbSql.AppendLine(string.Format(" select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='V' and name='{0}') order by colid ", EscapeSqlLiteral(drView["name"].ToString())));
 
                                 lstSql.Add(sbSql.ToString());
                                 
                                 if (!Directory.Exists(strTemp))
                                     Directory.CreateDirectory(strTemp);
 
-                                db.ExecuteScalar(sbSql.ToString());
+                                File.WriteAllText(strDescription, string.Concat(db.ExecuteDataTable(sbSql.ToString()).Rows.Cast<DataRow>().Select(dr => dr["text"].ToString())), Encoding.Default);
                                 
                                 nodeDB.AppendChild(nodeView);
                             }
@@ -595,14 +596,14 @@ order by t3.name, t1.column_id
                                 sbSql.AppendLine(" BEGIN TRY DROP TABLE test_temp END TRY BEGIN CATCH END CATCH; ");
                                 sbSql.AppendLine(" create table test_temp ( sql_text text )");
                                 sbSql.AppendLine(string.Format(" insert into test_temp (sql_text) select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='P' and name='{0}') ", EscapeSqlLiteral(drProce["name"].ToString())));
-                                sbSql.AppendLine(string.Format(@" EXEC master..xp_cmdshell 'bcp ""select sql_text from {0}.dbo.test_temp"" queryout ""{1}"" -c -S""."" -U""{2}"" -P""{3}""' ", strDBName, strDescription, UserID, Password));
+                                sbSql.AppendLine(string.Format(" select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='P' and name='{0}') order by colid ", EscapeSqlLiteral(drProce["name"].ToString())));
 
                                 lstSql.Add(sbSql.ToString());
 
                                 if (!Directory.Exists(strTemp))
                                     Directory.CreateDirectory(strTemp);
 
-                                db.ExecuteScalar(sbSql.ToString());
+                                File.WriteAllText(strDescription, string.Concat(db.ExecuteDataTable(sbSql.ToString()).Rows.Cast<DataRow>().Select(dr => dr["text"].ToString())), Encoding.Default);
                                 
                                 nodeDB.AppendChild(nodeProcedure);
                             }
