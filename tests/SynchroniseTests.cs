@@ -102,6 +102,30 @@ namespace ModuleReuse.Tests
         }
 
         [Fact]
+        public void ExecuteSqlScript_recreates_a_two_column_key_a_date_and_a_quoted_description()
+        {
+            string name = BackedUp("drop table [lines]", "create table [lines] ([order_id] int not null, [line] int not null, [day] date null, primary key ([order_id], [line]))"
+                + " exec sp_addextendedproperty N'MS_Description', N'the order''s line', N'user', N'dbo', N'table', N'lines', N'column', N'line'");
+            DataTable compare = null;
+
+            Assert.True(bll.ExecuteSqlScript(new ArrayList { name }, ref compare));
+
+            Assert.Empty(Differences(name));
+        }
+
+        [Fact]
+        public void ExecuteSqlScript_adds_a_description_that_the_changed_column_lacks()
+        {
+            string name = BackedUp("drop table [t] create table [t] ([c] varchar(20) null)", "create table [t] ([c] varchar(10) null)"
+                + " exec sp_addextendedproperty N'MS_Description', N'it''s c', N'user', N'dbo', N'table', N't', N'column', N'c'");
+            DataTable compare = null;
+
+            Assert.True(bll.ExecuteSqlScript(new ArrayList { name }, ref compare));
+
+            Assert.Empty(Differences(name));
+        }
+
+        [Fact]
         public void GetDifference_still_works_after_one_that_failed()
         {
             string name = BackedUp("alter table [goods] drop column [remark]", TestDb.Goods);

@@ -18,7 +18,7 @@ drop view if exists sys.systypes cascade;
 drop table if exists sys.types cascade;
 create table sys.types (name text, system_type_id int, user_type_id int, max_length int, precision int, scale int);
 insert into sys.types values ('image',34,34,16,0,0), ('text',35,35,16,0,0), ('uniqueidentifier',36,36,16,0,0),
-    ('tinyint',48,48,1,3,0), ('smallint',52,52,2,5,0), ('int',56,56,4,10,0), ('smalldatetime',58,58,4,16,0),
+    ('tinyint',48,48,1,3,0), ('smallint',52,52,2,5,0), ('int',56,56,4,10,0), ('date',40,40,3,10,0), ('smalldatetime',58,58,4,16,0),
     ('real',59,59,4,24,0), ('money',60,60,8,19,4), ('datetime',61,61,8,23,3), ('float',62,62,8,53,0),
     ('ntext',99,99,16,0,0), ('bit',104,104,1,1,0), ('decimal',106,106,17,38,38), ('numeric',108,108,17,38,38),
     ('smallmoney',122,122,4,10,4), ('bigint',127,127,8,19,0), ('varchar',167,167,8000,0,0), ('char',175,175,8000,0,0),

@@ -43,6 +43,11 @@ namespace ModuleReuse.DAL.SQLCompare
             sqlType.Add("image");
             sqlType.Add("ntext");
             sqlType.Add("bigint");
+            sqlType.Add("date");
+            sqlType.Add("time");
+            sqlType.Add("datetime2");
+            sqlType.Add("datetimeoffset");
+            sqlType.Add("xml");
 
             sqlTypeTxt.Add("char");
             sqlTypeTxt.Add("varchar");
@@ -885,6 +890,7 @@ is_identity,
             dv.RowFilter = string.Format("table_name = '{0}'",table_name);
             dv.Sort = "column_id";
             DataTable dtTemp = dv.ToTable();
+            DataRow[] drKeys = dtTemp.Select("is_primary_key = '1'");
             string sTemp = "";
             bool bFirst = false;
 
@@ -943,7 +949,7 @@ is_identity,
                 {
                     strValue.Append(" not null ");
                 }
-                if (drColumn["is_primary_key"].ToString() == "1")
+                if (drColumn["is_primary_key"].ToString() == "1" && drKeys.Length == 1)
                 {
                     strValue.Append(" primary key ");
                 }
@@ -970,8 +976,13 @@ is_identity,
 
                 if (!string.IsNullOrWhiteSpace(drColumn["description"].ToString()))
                 {
-                    sbTableExtPro.AppendLine(string.Format(" exec sp_addextendedproperty N'MS_Description', N'{0}', N'user', N'dbo', N'table', N'{1}', N'column', N'{2}' ", drColumn["description"].ToString(), table_name, drColumn["name"].ToString()));
+                    sbTableExtPro.AppendLine(string.Format(" exec sp_addextendedproperty N'MS_Description', N'{0}', N'user', N'dbo', N'table', N'{1}', N'column', N'{2}' ", EscapeSqlLiteral(drColumn["description"].ToString()), table_name, drColumn["name"].ToString()));
                 }
+            }
+
+            if (drKeys.Length > 1)
+            {
+                strValue.AppendFormat(" , primary key ({0}) ", string.Join(",", drKeys.Select(dr => "[" + dr["name"].ToString() + "]")));
             }
 
             strValue.AppendLine(" ) ");
@@ -1266,7 +1277,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
 
                 if (!string.IsNullOrWhiteSpace(dr["description1"].ToString()))
                 {
-                    sbExtPro.AppendLine(string.Format(" exec sp_addextendedproperty N'MS_Description', N'{0}', N'user', N'dbo', N'table', N'{1}', N'column', N'{2}' ", dr["description1"].ToString(), table_name, dr["name1"].ToString()));
+                    sbExtPro.AppendLine(string.Format(" exec sp_addextendedproperty N'MS_Description', N'{0}', N'user', N'dbo', N'table', N'{1}', N'column', N'{2}' ", EscapeSqlLiteral(dr["description1"].ToString()), table_name, dr["name1"].ToString()));
                 }
 
                 sbSql.AppendLine(sbExtPro.ToString());
@@ -1450,7 +1461,8 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                 // 描述为 不相同
                 if (drDifference["description1"].ToString() != drDifference["description2"].ToString())
                 {
-                    sbSql.AppendLine(string.Format(" EXEC sp_updateextendedproperty 'MS_Description','{0}','user',dbo,'table','{1}','column',{2} ", dr["description1"].ToString(), table_name, dr["name1"].ToString()));
+                    sbSql.AppendLine(string.Format(" EXEC {3} 'MS_Description','{0}','user',dbo,'table','{1}','column',{2} ", EscapeSqlLiteral(dr["description1"].ToString()), table_name, dr["name1"].ToString(),
+                        dr["description2"] == DBNull.Value ? "sp_addextendedproperty" : "sp_updateextendedproperty"));
                     sbSql.AppendLine("");
                 }
 
