@@ -12,7 +12,6 @@ namespace ModuleReuse.dbHelper
 
     public class DB
     {
-        // Methods
         public DataTable ExecuteDataTable(string sql, CommandType commandType)
         {
             try
@@ -163,7 +162,7 @@ namespace ModuleReuse.dbHelper
 
         public object ExecuteScalar(string sql, CommandType commandType, SqlParameter[] parameters)
         {
-            object obj2 = null;
+            object result = null;
             SqlConnection connection = new SqlConnection(this.connectionString);
             SqlCommand command = new SqlCommand(sql, connection);
             command.CommandType = commandType;
@@ -177,7 +176,7 @@ namespace ModuleReuse.dbHelper
             try
             {
                 connection.Open();
-                obj2 = command.ExecuteScalar();
+                result = command.ExecuteScalar();
             }
             catch (SqlException exception)
             {
@@ -188,7 +187,7 @@ namespace ModuleReuse.dbHelper
                 connection.Close();
                 command.Connection.Close();
             }
-            return obj2;
+            return result;
         }
 
         public int ExecuteNonQuery(string sql)
@@ -217,7 +216,7 @@ namespace ModuleReuse.dbHelper
 
         public int ExecuteNonQuery(string sql, CommandType commandType, SqlParameter[] parameters)
         {
-            int num2 = 0;
+            int result = 0;
             SqlConnection connection = new SqlConnection(this.connectionString);
             SqlCommand command = new SqlCommand(sql, connection);
             command.CommandType = commandType;
@@ -231,7 +230,7 @@ namespace ModuleReuse.dbHelper
             try
             {
                 connection.Open();
-                num2 = command.ExecuteNonQuery();
+                result = command.ExecuteNonQuery();
             }
             catch (SqlException exception)
             {
@@ -241,7 +240,7 @@ namespace ModuleReuse.dbHelper
             {
                 connection.Close();
             }
-            return num2;
+            return result;
         }
 
         public DataTable GetTables()
@@ -404,7 +403,6 @@ namespace ModuleReuse.dbHelper
         {
            string Str_ConnectionString="";
            string type= Path.GetExtension(ExcelPath);
-            ModuleReuse.Common.Mtd mtd = new ModuleReuse.Common.Mtd();
             double versionNumber = 11;
                 
                 if(versionNumber<=11){
@@ -621,7 +619,7 @@ order by isnull(table_name1,table_name1),isnull(column_id1,column_id1)
 
         public object NewExecuteScalar(string sql,string DBName,string UserID,string Password,string DataSource=".",string Timeout="15",CommandType commandType=CommandType.Text,SqlParameter[] parameters=null)
         {
-            object obj2 = null;
+            object result = null;
 
             string connectionString=string.Format(@"Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID={2};Password={3};Connection Timeout={4}",DataSource,DBName,UserID,Password,Timeout);
             SqlConnection connection = new SqlConnection(connectionString);
@@ -637,7 +635,7 @@ order by isnull(table_name1,table_name1),isnull(column_id1,column_id1)
             try
             {
                 connection.Open();
-                obj2 = command.ExecuteScalar();
+                result = command.ExecuteScalar();
             }
             catch (SqlException exception)
             {
@@ -648,7 +646,7 @@ order by isnull(table_name1,table_name1),isnull(column_id1,column_id1)
                 connection.Close();
                 command.Connection.Close();
             }
-            return obj2;
+            return result;
         
         }
 
@@ -691,7 +689,6 @@ order by isnull(table_name1,table_name1),isnull(column_id1,column_id1)
 
 
 
-        // Properties
         private string connectionString
         {
             get
