@@ -198,7 +198,7 @@ namespace ModuleReuse.BLL.SQLCompare
             {
                 bool flag = db.ExecuteSqlScriptViewProcedure(arrDBName);
                 bool flagTables = db.ExecuteSqlScript2(arrDBName, ref dtCompareResult);
-                return flag && flagTables ? true : false;
+                return flag && flagTables;
             }
             catch
             {

@@ -485,7 +485,6 @@ order by t3.name, t1.column_id
             try
             {
                 StringBuilder sbSql = new StringBuilder();
-                ArrayList lstSql = new ArrayList();
 
                 if (File.Exists(xmlPath))
                     File.Delete(xmlPath);
@@ -560,7 +559,6 @@ order by t3.name, t1.column_id
                                 strTemp = AppDomain.CurrentDomain.BaseDirectory + string.Format(@"SQLCompareXML\{0}\view", strDBName);
 
                                 sbSql.Clear();
-                                lstSql.Clear();
                                 
                                 sbSql.AppendLine(string.Format(" USE {0} ", strDBName));
                                 sbSql.AppendLine(" BEGIN TRY DROP TABLE test_temp END TRY BEGIN CATCH END CATCH; ");
@@ -568,7 +566,6 @@ order by t3.name, t1.column_id
                                 sbSql.AppendLine(string.Format(" insert into test_temp (sql_text) select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='V' and name='{0}') ", EscapeSqlLiteral(drView["name"].ToString())));
                                 sbSql.AppendLine(string.Format(" select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='V' and name='{0}') order by colid ", EscapeSqlLiteral(drView["name"].ToString())));
 
-                                lstSql.Add(sbSql.ToString());
                                 
                                 if (!Directory.Exists(strTemp))
                                     Directory.CreateDirectory(strTemp);
@@ -595,7 +592,6 @@ order by t3.name, t1.column_id
                                 strTemp = AppDomain.CurrentDomain.BaseDirectory + string.Format(@"SQLCompareXML\{0}\procedure", strDBName);
 
                                 sbSql.Clear();
-                                lstSql.Clear();
 
                                 sbSql.AppendLine(string.Format(" USE {0} ", strDBName));
                                 sbSql.AppendLine(" BEGIN TRY DROP TABLE test_temp END TRY BEGIN CATCH END CATCH; ");
@@ -603,7 +599,6 @@ order by t3.name, t1.column_id
                                 sbSql.AppendLine(string.Format(" insert into test_temp (sql_text) select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='P' and name='{0}') ", EscapeSqlLiteral(drProce["name"].ToString())));
                                 sbSql.AppendLine(string.Format(" select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='P' and name='{0}') order by colid ", EscapeSqlLiteral(drProce["name"].ToString())));
 
-                                lstSql.Add(sbSql.ToString());
 
                                 if (!Directory.Exists(strTemp))
                                     Directory.CreateDirectory(strTemp);
@@ -1010,7 +1005,7 @@ begin
 end 
  ", table_name);
 
-                object obj = db.ExecuteScalar(strSql.ToString());
+                db.ExecuteScalar(strSql.ToString());
             }
             catch
             {
@@ -1398,8 +1393,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
 
                     if (is_default2 == true)
                     {
-                        string sTemp = string.Format("{0}", dr["default2"].ToString());
-                        sbSql.AppendLine(string.Format(" ALTER TABLE [{0}] add DEFAULT {1} for [{2}] WITH VALUES  ", table_name,sTemp, dr["name1"].ToString()));
+                        sbSql.AppendLine(string.Format(" ALTER TABLE [{0}] add DEFAULT {1} for [{2}] WITH VALUES  ", table_name, dr["default2"].ToString(), dr["name1"].ToString()));
                     }
                 }
 
@@ -1412,9 +1406,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
 
                     if (!string.IsNullOrWhiteSpace(dr["default1"].ToString()))
                     {
-                        string sTemp = "";
-                        sTemp = string.Format("{0}", dr["default1"].ToString());
-                        sbSql.AppendLine(string.Format(" ALTER TABLE [{0}] add DEFAULT {1} for [{2}] WITH VALUES  ", table_name, sTemp, dr["name1"].ToString()));
+                        sbSql.AppendLine(string.Format(" ALTER TABLE [{0}] add DEFAULT {1} for [{2}] WITH VALUES  ", table_name, dr["default1"].ToString(), dr["name1"].ToString()));
                     }
                 }
 
@@ -1452,7 +1444,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
 
                     if (dr["is_identity1"].ToString() == "1")
                     {
-                        bool bPrimaryKey = dr["is_primary_key1"].ToString() == "1" ? true : false;
+                        bool bPrimaryKey = dr["is_primary_key1"].ToString() == "1";
                         sbSql.AppendLine(GenSqlAddIdentity(DBName, table_name, dr["name1"].ToString(), bPrimaryKey));
                         sbSql.AppendLine("");
                     }
@@ -1725,7 +1717,6 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                 catch (Exception e)
                 {
                     bResult = false;
-                    string sErrMsg = e.ToString();
                     StringBuilder sbMsg = new StringBuilder();
                     sbMsg.AppendLine("----------------------------------------------------");
                     sbMsg.AppendLine("同步数据表：" + dr["sql"].ToString());
@@ -1847,7 +1838,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                     {
                         if (dr["ObjectType"].ToString().Trim().ToUpper() == "P")
                         {
-                            var o = db.NewExecuteScalar(string.Format("begin try drop procedure {0} end try begin catch end catch", dr["ObjectName"].ToString()), dr["DBName"].ToString(), UserID, Password, ".", "15", CommandType.Text, null);
+                            db.NewExecuteScalar(string.Format("begin try drop procedure {0} end try begin catch end catch", dr["ObjectName"].ToString()), dr["DBName"].ToString(), UserID, Password, ".", "15", CommandType.Text, null);
                             db.NewExecuteScalar(sContent, dr["DBName"].ToString(), UserID, Password, ".", "15", CommandType.Text, null);
                         }
                         else if (dr["ObjectType"].ToString().Trim().ToUpper() == "V")
