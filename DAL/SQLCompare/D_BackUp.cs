@@ -345,8 +345,8 @@ order by t3.name, t1.column_id
                     nodeXmlDeclaration = xmldoc.CreateXmlDeclaration("1.0", "utf-8", "");
                     xmldoc.AppendChild(nodeXmlDeclaration);
 
-                    XmlNode nodeXmlDeclarationXsl = xmldoc.CreateElement("Root");
-                    xmldoc.AppendChild(nodeXmlDeclarationXsl);
+                    XmlNode nodeXmlDeclarationRoot = xmldoc.CreateElement("Root");
+                    xmldoc.AppendChild(nodeXmlDeclarationRoot);
 
                     XmlNode nodeDB = xmldoc.CreateNode(XmlNodeType.Element, "DB", null);
                     (nodeDB as XmlElement).SetAttribute("Name", DBName);
@@ -382,7 +382,7 @@ order by t3.name, t1.column_id
                         nodeDB.AppendChild(nodeTable);
                     }
 
-                    nodeXmlDeclarationXsl.AppendChild(nodeDB);
+                    nodeXmlDeclarationRoot.AppendChild(nodeDB);
 
                     xmldoc.Save(xmlPath);
                 }
@@ -418,8 +418,8 @@ order by t3.name, t1.column_id
                     nodeXmlDeclaration = xmldoc.CreateXmlDeclaration("1.0", "utf-8", "");
                     xmldoc.AppendChild(nodeXmlDeclaration);
 
-                    XmlNode nodeXmlDeclarationXsl = xmldoc.CreateElement("Root");
-                    xmldoc.AppendChild(nodeXmlDeclarationXsl);
+                    XmlNode nodeXmlDeclarationRoot = xmldoc.CreateElement("Root");
+                    xmldoc.AppendChild(nodeXmlDeclarationRoot);
 
                     foreach (string strDBName in arrDBName)
                     {
@@ -463,7 +463,7 @@ order by t3.name, t1.column_id
                             nodeDB.AppendChild(nodeTable);
                         }
 
-                        nodeXmlDeclarationXsl.AppendChild(nodeDB);
+                        nodeXmlDeclarationRoot.AppendChild(nodeDB);
                     }
 
                     xmldoc.Save(xmlPath);
@@ -886,7 +886,7 @@ is_identity,
             dv.Sort = "column_id";
             DataTable dtTemp = dv.ToTable();
             DataRow[] drKeys = dtTemp.Select("is_primary_key = '1'");
-            string sTemp = "";
+            string type = "";
             bool bFirst = false;
 
             foreach(DataRow drColumn in dtTemp.Rows)
@@ -901,11 +901,11 @@ is_identity,
                 }
                 strValue.AppendFormat(" [{0}] {1}", drColumn["name"].ToString(),drColumn["type"].ToString());
 
-                sTemp = drColumn["type"].ToString().ToLower();
+                type = drColumn["type"].ToString().ToLower();
 
-                if (sqlType.IndexOf(sTemp) < 0)
+                if (sqlType.IndexOf(type) < 0)
                 {
-                    if (sTemp == "decimal" || sTemp == "numeric")
+                    if (type == "decimal" || type == "numeric")
                     {
                         if (drColumn["max_length"].ToString().Trim() == "-1")
                         {
@@ -916,7 +916,7 @@ is_identity,
                             strValue.AppendFormat("({0},{1}) ", drColumn["max_length"].ToString(), drColumn["scale"].ToString());
                         }
                     }
-                    else if (sTemp == "nchar" || sTemp == "nvarchar" || sTemp == "ntext")
+                    else if (type == "nchar" || type == "nvarchar" || type == "ntext")
                     {
                         if (drColumn["max_length"].ToString().Trim() == "-1")
                         {
@@ -1523,15 +1523,15 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                                 dr["sql"] = GenSqlUpdateField(DBName, r);
                                 dtRetval.Rows.Add(dr);
                                 break;
-                            case "8":       // ★该字段 默认值 有差异
+                            case "8":       // ★该字段 主键 有差异
                                 dr["sql"] = GenSqlUpdateField(DBName, r);
                                 dtRetval.Rows.Add(dr);
                                 break;
-                            case "9":       // ★该字段 主键 有差异
+                            case "9":       // ★该字段 唯一性 有差异
                                 dr["sql"] = GenSqlUpdateField(DBName, r);
                                 dtRetval.Rows.Add(dr);
                                 break;
-                            case "10":       // ★该字段 唯一性 有差异
+                            case "10":       // ★该字段 自增长 有差异
                                 dr["sql"] = GenSqlUpdateField(DBName, r);
                                 dtRetval.Rows.Add(dr);
                                 break;
@@ -1539,7 +1539,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
                                 dr["sql"] = GenSqlUpdateField(DBName, r);
                                 dtRetval.Rows.Add(dr);
                                 break;
-                            case "12":       // ★该字段 自增长 有差异
+                            case "12":       // ★该字段 默认值 有差异
                                 dr["sql"] = GenSqlUpdateField(DBName, r);
                                 dtRetval.Rows.Add(dr);
                                 break;
@@ -1624,16 +1624,16 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
             }
 
             DataTable dtTemp = new DataTable();
-            foreach (DataColumn drColumn in dtCompareResult.Columns)
+            foreach (DataColumn col in dtCompareResult.Columns)
             {
-                dtTemp.Columns.Add(drColumn.ColumnName);
+                dtTemp.Columns.Add(col.ColumnName);
             }
             
-            foreach (DataColumn drColumn in dtRetval.Columns)
+            foreach (DataColumn col in dtRetval.Columns)
             {
-                if (!dtTemp.Columns.Contains(drColumn.ColumnName))
+                if (!dtTemp.Columns.Contains(col.ColumnName))
                 {
-                    dtTemp.Columns.Add(drColumn.ColumnName);
+                    dtTemp.Columns.Add(col.ColumnName);
                 }
             }
 
@@ -1647,17 +1647,17 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
             tableBind.ToList().ForEach(q =>
                 {
                     DataRow drNew = dtTemp.NewRow();
-                    foreach (DataColumn drColumn in dtCompare.Columns)
+                    foreach (DataColumn col in dtCompare.Columns)
                     {
-                        if (drColumn.ColumnName == "guid")
-                            drNew[drColumn.ColumnName] = q.c.Field<Guid>(drColumn.ColumnName).ToString();
+                        if (col.ColumnName == "guid")
+                            drNew[col.ColumnName] = q.c.Field<Guid>(col.ColumnName).ToString();
                         else
-                            drNew[drColumn.ColumnName] = q.c.Field<object>(drColumn.ColumnName) == null ? "" : q.c.Field<object>(drColumn.ColumnName).ToString();
+                            drNew[col.ColumnName] = q.c.Field<object>(col.ColumnName) == null ? "" : q.c.Field<object>(col.ColumnName).ToString();
                     }
-                    foreach (DataColumn drColumn in dtRetval.Columns)
+                    foreach (DataColumn col in dtRetval.Columns)
                     {
-                        if (drColumn.ColumnName != "guid")
-                            drNew[drColumn.ColumnName] = q.r.Field<string>(drColumn.ColumnName);
+                        if (col.ColumnName != "guid")
+                            drNew[col.ColumnName] = q.r.Field<string>(col.ColumnName);
                     }
                     dtTemp.Rows.Add(drNew);
                 }
