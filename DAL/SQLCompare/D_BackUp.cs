@@ -19,7 +19,6 @@ namespace ModuleReuse.DAL.SQLCompare
         private DB db = new DB();
 
         List<string> sqlType = new List<string>();
-        List<string> sqlTypeTxt = new List<string>();
 
         string UserID = ConfigurationManager.AppSettings["UserID"];
         string Password = ConfigurationManager.AppSettings["Password"];
@@ -48,13 +47,6 @@ namespace ModuleReuse.DAL.SQLCompare
             sqlType.Add("datetime2");
             sqlType.Add("datetimeoffset");
             sqlType.Add("xml");
-
-            sqlTypeTxt.Add("char");
-            sqlTypeTxt.Add("varchar");
-            sqlTypeTxt.Add("nchar");
-            sqlTypeTxt.Add("nvarchar");
-            sqlTypeTxt.Add("text");
-            sqlTypeTxt.Add("ntext");
         }
 
         private static string EscapeSqlLiteral(string value)
@@ -959,14 +951,7 @@ is_identity,
 
                 if (!string.IsNullOrWhiteSpace(drColumn["default"].ToString()))
                 {
-                    if (sqlTypeTxt.IndexOf(drColumn["type"].ToString().Trim().ToLower()) >= 0)
-                    {
-                        strValue.AppendFormat(@" default {0} ", drColumn["default"].ToString());
-                    }
-                    else
-                    {
-                        strValue.AppendFormat(@" default {0} ", drColumn["default"].ToString());
-                    }
+                    strValue.AppendFormat(@" default {0} ", drColumn["default"].ToString());
                 }
 
                 if (!string.IsNullOrWhiteSpace(drColumn["description"].ToString()))
@@ -1260,14 +1245,7 @@ exec sp_rename '{0}.c6_new', '{2}', 'Column'
 
                 if (!string.IsNullOrWhiteSpace(dr["default1"].ToString()))
                 {
-                    if (sqlTypeTxt.IndexOf(type) >= 0)
-                    {
-                        sbSql.AppendFormat(@" default {0} ", dr["default1"].ToString());
-                    }
-                    else
-                    {
-                        sbSql.AppendFormat(@" default {0} ", dr["default1"].ToString());
-                    }
+                    sbSql.AppendFormat(@" default {0} ", dr["default1"].ToString());
                 }
 
                 if (!string.IsNullOrWhiteSpace(dr["description1"].ToString()))
