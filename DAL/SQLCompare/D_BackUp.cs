@@ -558,7 +558,6 @@ order by t3.name, t1.column_id
                                 sbSql.AppendLine(string.Format(" insert into test_temp (sql_text) select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='V' and name='{0}') ", EscapeSqlLiteral(drView["name"].ToString())));
                                 sbSql.AppendLine(string.Format(" select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='V' and name='{0}') order by colid ", EscapeSqlLiteral(drView["name"].ToString())));
 
-                                
                                 if (!Directory.Exists(strTemp))
                                     Directory.CreateDirectory(strTemp);
 
@@ -590,7 +589,6 @@ order by t3.name, t1.column_id
                                 sbSql.AppendLine(" create table test_temp ( sql_text text )");
                                 sbSql.AppendLine(string.Format(" insert into test_temp (sql_text) select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='P' and name='{0}') ", EscapeSqlLiteral(drProce["name"].ToString())));
                                 sbSql.AppendLine(string.Format(" select [text] from sys.syscomments where id= (select top(1) id from sysobjects where xtype='P' and name='{0}') order by colid ", EscapeSqlLiteral(drProce["name"].ToString())));
-
 
                                 if (!Directory.Exists(strTemp))
                                     Directory.CreateDirectory(strTemp);
